@@ -52,6 +52,7 @@ namespace WS8610
                 {
                     case "-r":
                         Console.WriteLine("Reset WS8610...");
+                        if (!hwws.ResetStoredHistoryCount()) Console.WriteLine("Cannot reset.");
                         break;
                     case "-i":
                         Console.WriteLine("Show WS8610 info:");

@@ -63,6 +63,17 @@ namespace WS8610
             return Digits(DumpMemory(0x09, 2), 0, 4);
         }
 
+        // Sets the stored history count back to 0000, so that the station logs again.
+        public bool ResetStoredHistoryCount()
+        {
+            Address(0x09);
+            Send(0);
+            Send(0);
+            Stop();
+            Thread.Sleep(10);
+            return GetStoredHistoryCount() == 0;
+        }
+
         public byte[] DumpMemory(short address, int count)
         {
             Address(address);

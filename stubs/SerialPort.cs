@@ -111,7 +111,8 @@ namespace System.IO.Ports
             pull = talk && bits < 8 && (memory[address] << bits & 0x80) == 0;
         }
 
-        // The first byte after a start is the mode (0xA1 talk, else listen), then the address.
+        // The first byte after a start is the mode (0xA1 talk, else listen), then the address,
+        // then bytes to store.
         void Take()
         {
             if (taken == 0)
@@ -125,6 +126,13 @@ namespace System.IO.Ports
             else if (taken == 2)
             {
                 address |= shift;
+            }
+            else
+            {
+                // Listening: the station stores the byte and keeps its memory.
+                memory[address] = shift;
+                address = (address + 1) & 0x7FFF;
+                File.WriteAllBytes(path, memory);
             }
             taken++;
         }

@@ -64,4 +64,10 @@ public class ProgramTests
         Assert.Equal("Cannot connect.\n", Start(Path.Combine(Path.GetTempPath(), "missing.bin"), "-i"));
         Assert.Equal("Unknown argument!\n", Run("0000", 1, "", "-x"));
     }
+
+    [Fact]
+    public void ResetClearsStoredCount()
+    {
+        Assert.StartsWith("Reset WS8610...\nShow WS8610 info:\nExternal sensors found: 1\nHistCount: 0\n", Run("9999", 1, "", "-r", "-i"));
+    }
 }
