@@ -67,37 +67,37 @@ namespace WS8610
                             Console.Write(hwws.DumpMemory((short)i, 1)[0] + " ");
                         }
                         Console.WriteLine(" ");
-                        short ruleni;
+                        short address;
                         bool found = false;
-                        ruleni = 100;
+                        address = 100;
                         // This loop checks the first byte of each record, starting at address 100,
                         // until it finds one that reads 0xff. It stops before 0x7fff.
-                        while (ruleni < 0x7fff && !found)
+                        while (address < 0x7fff && !found)
                         {
-                            if (hwws.DumpMemory(ruleni, 1)[0] == 0xff) found = true;
-                            ruleni += histRecLen;
+                            if (hwws.DumpMemory(address, 1)[0] == 0xff) found = true;
+                            address += histRecLen;
                         }
                         // The loop has already stepped one record past the 0xff, so this steps
                         // back onto it. For example, with 10-byte records and 0xff at address 130,
                         // the loop exits at 140 and this returns to 130. That gives (130-100)/10 =
                         // 3 stored records.
-                        ruleni -= histRecLen;
-                        Console.WriteLine("Address of first 0xFF is " + ruleni + ", Order in history " + (ruleni - 100) / histRecLen + ", and last hist data are: ");
-                        Console.Write((ruleni - histRecLen) + ": "); 
+                        address -= histRecLen;
+                        Console.WriteLine("Address of first 0xFF is " + address + ", Order in history " + (address - 100) / histRecLen + ", and last hist data are: ");
+                        Console.Write((address - histRecLen) + ": "); 
                         // This prints histRecLen + 1 bytes, from the start of the previous record
                         // through the 0xff byte itself.
-                        for (int i = ruleni - histRecLen; i <= ruleni; i++)
+                        for (int i = address - histRecLen; i <= address; i++)
                         {
                             Console.Write(hwws.DumpMemory((short)i, 1)[0] + " ");
                         }
                         Console.WriteLine(" ");
                         // A count of zero means the byte at address 100 was already 0xff, so there
                         // is no record to read.
-                        if ((ruleni - 100) / histRecLen > 0)
+                        if ((address - 100) / histRecLen > 0)
                         {
                             // Records are indexed from zero, so the newest one is the count minus
                             // one.
-                            HistoryRecord rec = hwws.GetAnyHistoryRecord((ruleni - 100) / histRecLen - 1);
+                            HistoryRecord rec = hwws.GetAnyHistoryRecord((address - 100) / histRecLen - 1);
                             Console.WriteLine("Date/time of record: " + rec.Datetime);
                             Console.WriteLine("Internal temperature: " + rec.Temp[0] + " °C");
                             Console.WriteLine("Internal humidity: " + rec.Hum[0] + "%");
@@ -116,18 +116,18 @@ namespace WS8610
                         break;
                     case "-l":
                         found = false;
-                        ruleni = 100;
+                        address = 100;
                         // This uses the same scan for the first 0xff as the -i branch.
-                        while (ruleni < 0x7fff && !found)
+                        while (address < 0x7fff && !found)
                         {
-                            if (hwws.DumpMemory(ruleni, 1)[0] == 0xff) found = true;
-                            ruleni += histRecLen;
+                            if (hwws.DumpMemory(address, 1)[0] == 0xff) found = true;
+                            address += histRecLen;
                         }
 
-                        ruleni -= histRecLen;
-                        if ((ruleni - 100) / histRecLen > 0)
+                        address -= histRecLen;
+                        if ((address - 100) / histRecLen > 0)
                         {
-                            HistoryRecord rec = hwws.GetAnyHistoryRecord((ruleni - 100) / histRecLen - 1);
+                            HistoryRecord rec = hwws.GetAnyHistoryRecord((address - 100) / histRecLen - 1);
                             // The result is a single line with " | " between fields and the
                             // date/time last, for a script to split.
                             Console.Write("Data for my PHP script | ");
